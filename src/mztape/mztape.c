@@ -12,6 +12,8 @@ static const unsigned char *smp;
 static long count, pos;
 static int rev, thr, wt, bitSave, hold, prev;
 static unsigned char hdr[128], body[65536];
+/* the body's size: header bytes 0x12-0x13, low byte first */
+#define BODY_SIZE (hdr[0x12] | hdr[0x13] << 8)
 
 /* 1 high, -1 low, 0 silence */
 static int level(long i)
@@ -86,11 +88,11 @@ static int decode(void)
 	if (!mark(30, 30)) return 3;
 	if (!block(hdr, 128) && !block(hdr, 128)) return 4;
 	if (!mark(15, 15)) return 5;
-	if (!block(body, hdr[0x12] | hdr[0x13] << 8) && !block(body, hdr[0x12] | hdr[0x13] << 8)) return 6;
+	if (!block(body, BODY_SIZE) && !block(body, BODY_SIZE)) return 6;
 	return 0;
 }
 
-/* the WAV's path with its extension replaced by ext */
+/* writes a, then b, to the WAV's path with its extension replaced by ext */
 static int save(const char *fileName, const char *ext, const void *a, int na, const void *b, int nb)
 {
 	char path[4096];
@@ -164,9 +166,9 @@ int LoadMzTape(const char *fileName, int autoMode, int reverse, int bitSaveMode,
 	if (err) return err;
 	if (datFile) {
 		err = save(fileName, ".hdr", hdr, 128, body, 0);
-		return err ? err : save(fileName, ".dat", body, hdr[0x12] | hdr[0x13] << 8, hdr, 0);
+		return err ? err : save(fileName, ".dat", body, BODY_SIZE, hdr, 0);
 	}
-	return save(fileName, ".mzt", hdr, 128, body, hdr[0x12] | hdr[0x13] << 8);
+	return save(fileName, ".mzt", hdr, 128, body, BODY_SIZE);
 }
 
 void GetMessageString(int code, char *message, int size)
