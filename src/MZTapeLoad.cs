@@ -380,9 +380,9 @@ namespace MZTapeLoad
 		private void MZTapeLoad_Closed(object sender, System.EventArgs e)
 		{
 			string root = "/configuration/appSettings/add[@key='{0}']";
-			// The config file is found relative to the current directory, and its name comes from
-			// the form's Name, not from the executable's path.
-			string exeName = Name + ".exe.config";
+			// The settings are written back into the config file that they were read from, beside
+			// the executable, whatever the current directory is.
+			string exeName = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
 			XmlDocument doc = new XmlDataDocument();
 			doc.XmlResolver = null;
 			doc.Load(exeName);

@@ -95,10 +95,11 @@ namespace MZTapeLoad.Tests
 		[Fact]
 		public void QuitWritesSettingsIntoConfig()
 		{
-			string folder = Tape.TempFolder(), current = Environment.CurrentDirectory;
-			string config = Path.Combine(folder, "MZTapeLoad.exe.config");
-			File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, config);
-			Environment.CurrentDirectory = folder;
+			// started from another folder, as from a shortcut: the config beside the program is written
+			string current = Environment.CurrentDirectory, config = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+			string saved = File.ReadAllText(config);
+			Environment.CurrentDirectory = Tape.TempFolder();
+			XmlDocument doc = new XmlDocument();
 			try
 			{
 				using (MZTapeLoad form = new MZTapeLoad())
@@ -108,13 +109,13 @@ namespace MZTapeLoad.Tests
 					Field<NumericUpDown>(form, "numWait").Value = 7;
 					Call(form, "btnQuit_Click", null, EventArgs.Empty);
 				}
+				doc.Load(config);
 			}
 			finally
 			{
 				Environment.CurrentDirectory = current;
+				File.WriteAllText(config, saved);
 			}
-			XmlDocument doc = new XmlDocument();
-			doc.Load(config);
 			Assert.Equal("False", doc.SelectSingleNode("//add[@key='Auto.Checked']/@value").Value);
 			Assert.Equal("7", doc.SelectSingleNode("//add[@key='Wait.Value']/@value").Value);
 			Assert.Equal("32", doc.SelectSingleNode("//add[@key='Threshold.Value']/@value").Value);
