@@ -387,8 +387,6 @@ namespace MZTapeLoad
 			doc.XmlResolver = null;
 			doc.Load(exeName);
 
-			XmlElement elm = doc.DocumentElement;
-
 			XmlNodeList nodeList;
 			nodeList = doc.SelectNodes(string.Format(root,"DatFile.Checked"));
 			// Each key must already exist in the config file, or Item(0) is null and saving
