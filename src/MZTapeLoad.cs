@@ -382,10 +382,10 @@ namespace MZTapeLoad
 			string root = "/configuration/appSettings/add[@key='{0}']";
 			// The settings are written back into the config file that they were read from, beside
 			// the executable, whatever the current directory is.
-			string exeName = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+			string configFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
 			XmlDocument doc = new XmlDataDocument();
 			doc.XmlResolver = null;
-			doc.Load(exeName);
+			doc.Load(configFile);
 
 			XmlNodeList nodeList;
 			nodeList = doc.SelectNodes(string.Format(root,"DatFile.Checked"));
@@ -405,7 +405,7 @@ namespace MZTapeLoad
 			nodeList = doc.SelectNodes(string.Format(root,"Threshold.Value"));
 			nodeList.Item(0).SelectSingleNode("@value").Value = numThreshold.Value.ToString();
 
-			doc.Save(exeName);
+			doc.Save(configFile);
 		}
 
 		private void btnCreateMZT_Click(object sender, System.EventArgs e)
