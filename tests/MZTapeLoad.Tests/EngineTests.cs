@@ -16,7 +16,7 @@ namespace MZTapeLoad.Tests
 			return Tape.Wav(Path.Combine(Tape.TempFolder(), "tape.wav"), bits, wait, reverse);
 		}
 
-		static int Load(string wav, bool auto = false, bool reverse = false, bool bitSave = false, bool datFile = false, int hold = 0, int wait = 4)
+		static int Load(string wav, bool auto = false, bool reverse = false, bool bitSave = false, bool datFile = false, int hold = MZTape.DefaultHold, int wait = MZTape.DefaultWait)
 		{
 			return MZTape.LoadMzTape(wav, auto, reverse, bitSave, datFile, hold, wait, MZTape.DefaultThreshold);
 		}
@@ -49,7 +49,7 @@ namespace MZTapeLoad.Tests
 		{
 			List<int> bits = Tape.Bits(Tape.Header(5), Tape.Body);
 			bits[100 + 81 + 1] ^= 1; // the first data bit of the first header copy
-			string wav = Wav(bits, 4, false);
+			string wav = Wav(bits, MZTape.DefaultWait, false);
 			Assert.Equal(0, Load(wav));
 			Assert.Equal(Mzt, Output(wav, ".mzt"));
 		}
@@ -57,7 +57,7 @@ namespace MZTapeLoad.Tests
 		[Fact]
 		public void ReversedRecordingNeedsReverseOrAuto()
 		{
-			string wav = Wav(Tape.Bits(Tape.Header(5), Tape.Body), 4, true);
+			string wav = Wav(Tape.Bits(Tape.Header(5), Tape.Body), MZTape.DefaultWait, true);
 			Assert.Equal(3, Load(wav));
 			Assert.Equal(0, Load(wav, reverse: true));
 			File.Delete(Path.ChangeExtension(wav, ".mzt"));
@@ -74,18 +74,18 @@ namespace MZTapeLoad.Tests
 			// is the byte's 9 bits, 16 checksum bits plus their 2 start bits, and a closing 1.
 			int copy = bits.Count - 28;
 			bits[copy + 2] = bits[copy - 256 - 28 + 2] = Tape.Undetermined;
-			string wav = Wav(bits, 4, false);
-			Assert.Equal(0, Load(wav, hold: 1));
+			string wav = Wav(bits, MZTape.DefaultWait, false);
+			Assert.Equal(0, Load(wav, hold: MZTape.BitHi));
 			Assert.Equal(Tape.Header(1).Concat(body), Output(wav, ".mzt"));
 			Assert.Equal(0, Load(wav, bitSave: true));
-			Assert.Equal(6, Load(wav, hold: 0));
+			Assert.Equal(6, Load(wav, hold: MZTape.BitLow));
 			Assert.Equal("本体のチェックサムが一致しません", Message(6));
 		}
 
 		[Fact]
 		public void DatFileWritesHeaderAndBodyApart()
 		{
-			string wav = Wav(Tape.Bits(Tape.Header(5), Tape.Body), 4, false);
+			string wav = Wav(Tape.Bits(Tape.Header(5), Tape.Body), MZTape.DefaultWait, false);
 			Assert.Equal(0, Load(wav, datFile: true));
 			Assert.Equal(Tape.Header(5), Output(wav, ".hdr"));
 			Assert.Equal(Tape.Body, Output(wav, ".dat"));
@@ -99,7 +99,7 @@ namespace MZTapeLoad.Tests
 			File.WriteAllText(text, "not a recording");
 			Assert.Equal(2, Load(text, auto: true));
 			Assert.Equal("22050Hz,8bit,モノラルのWAVファイルではありません", Message(2));
-			Assert.Equal(5, Load(Wav(Tape.Bits(Tape.Header(5), null), 4, false), auto: true));
+			Assert.Equal(5, Load(Wav(Tape.Bits(Tape.Header(5), null), MZTape.DefaultWait, false), auto: true));
 			Assert.Equal("本体が見つかりません", Message(5));
 		}
 	}

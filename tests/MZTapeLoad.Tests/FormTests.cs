@@ -82,7 +82,7 @@ namespace MZTapeLoad.Tests
 		[Fact]
 		public void CreateConvertsListedWavAndUnlistsIt()
 		{
-			string wav = Tape.Wav(Path.Combine(Tape.TempFolder(), "game.wav"), Tape.Bits(Tape.Header(5), Tape.Body), 4, false);
+			string wav = Tape.Wav(Path.Combine(Tape.TempFolder(), "game.wav"), Tape.Bits(Tape.Header(5), Tape.Body), MZTape.DefaultWait, false);
 			using (MZTapeLoad form = new MZTapeLoad())
 			{
 				Drop(form, wav);
